@@ -52,13 +52,7 @@ public static class Game
     {
         Write(files);
         ImageVault.ReloadAll();
-        var clock = Stopwatch.StartNew();
-        do
-        {
-            Thread.Sleep(1);
-            ImageVault.Tick();
-        }
-        while (ImageVault.Loading && clock.ElapsedMilliseconds < 10000);
+        WhileLoading(ImageVault.Tick);
     }
 
     public static void Frames(float seconds)
@@ -66,13 +60,16 @@ public static class Game
         for (float t = 0; t < seconds; t += FrameTime) PlayerLoop.RunFrame(FrameTime);
     }
 
-    public static void FramesWhileLoading()
+    public static void FramesWhileLoading() => WhileLoading(() => PlayerLoop.RunFrame(FrameTime));
+
+    // Repeats the step while the vault loads, for 10 seconds at the most.
+    private static void WhileLoading(Action step)
     {
         var clock = Stopwatch.StartNew();
         do
         {
             Thread.Sleep(1);
-            PlayerLoop.RunFrame(FrameTime);
+            step();
         }
         while (ImageVault.Loading && clock.ElapsedMilliseconds < 10000);
     }
