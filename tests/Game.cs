@@ -62,7 +62,7 @@ public static class Game
 
     public static void FramesWhileLoading() => WhileLoading(() => PlayerLoop.RunFrame(FrameTime));
 
-    // Repeats the step while the vault loads, for 10 seconds at the most.
+    // Repeats the step while the vault loads, for 10 seconds at the most, and once more to finalize.
     private static void WhileLoading(Action step)
     {
         var clock = Stopwatch.StartNew();
@@ -72,6 +72,7 @@ public static class Game
             step();
         }
         while (ImageVault.Loading && clock.ElapsedMilliseconds < 10000);
+        step();
     }
 
     public static int Count(string logText) => Regex.Matches(Log, Regex.Escape(logText)).Count;

@@ -223,6 +223,12 @@ public class JobTests
         Assert.Equal(4, Game.Bound("Hot9C").width);
         Assert.False(c);
         Assert.Equal(8, Game.Bound("Hot9D").width);
+
+        // A reload that only removes a file queues nothing and still drops it.
+        File.Delete(Path.Combine(Plugin.ImagePath, "Hot9D.png"));
+        PlayerLoop.PressKey(KeyCode.F10);
+        Game.FramesWhileLoading();
+        Assert.Equal(4, Game.Bound("Hot9D").width);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ namespace TextureToolbox
 {
     /// <summary>
     /// All members besides ReloadAll's background task are meant for the main thread; _byKey is
-    /// read by the task without locking while Tick writes it.
+    /// read by the task while Tick writes it, so both take a lock on it for that.
     /// </summary>
     public static class ImageVault
     {
@@ -57,6 +57,8 @@ namespace TextureToolbox
         /// Starts true so Loading is false before the first ReloadAll.
         /// </summary>
         private static bool _diskDone = true;
+        // Set by ReloadAll and cleared by FinishReload, so every reload is finalized once.
+        private static bool _finishPending;
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
         private static readonly int BaseMapId = Shader.PropertyToID("_BaseMap");
 
@@ -106,6 +108,7 @@ namespace TextureToolbox
         public static void ReloadAll()
         {
             _diskDone = false;
+            _finishPending = true;
             string dir = Plugin.ImagePath;
 
             Task.Run(() =>
@@ -140,7 +143,8 @@ namespace TextureToolbox
                     _seenKeys.Add(raw + "|" + pid);
 
                     // Unchanged since last load → keep the existing Texture2D/GPU memory.
-                    if (_byKey.TryGetValue(key, out var ent) && ent.Stamp == l.stamp && ent.Tex != null) continue;
+                    lock (_byKey)
+                        if (_byKey.TryGetValue(key, out var ent) && ent.Stamp == l.stamp && ent.Tex != null) continue;
                     _decodeQueue.Enqueue((l.path, l.bytes));
                 }
                 // Set only after every enqueue, so Tick cannot finalize while files are still
@@ -152,9 +156,9 @@ namespace TextureToolbox
         // Main thread, time-sliced. Finalizes once background scan AND queue are done.
         public static void Tick()
         {
-            // With an empty queue FinishReload is never reached here, so a scan that queues
-            // nothing does not prune removed files.
-            if (_decodeQueue.IsEmpty) return;
+            // A reload still waiting to be finalized goes on with an empty queue, so a scan that
+            // queues nothing still prunes removed files.
+            if (_decodeQueue.IsEmpty && !_finishPending) return;
             var sw = Stopwatch.StartNew();
             // Roughly 5 ms per frame; a single large image can still exceed it because the check
             // runs only between items.
@@ -192,10 +196,10 @@ namespace TextureToolbox
                     // still holding it are repaired by the sweep FinishReload triggers.
                     if (_byKey.TryGetValue(key, out var old) && old.Tex != null)
                         UnityEngine.Object.Destroy(old.Tex);
-                    _byKey[key] = entry;
+                    lock (_byKey) _byKey[key] = entry;
                     string rawKey = raw + "|" + pid;
                     if (!string.Equals(rawKey, key, StringComparison.OrdinalIgnoreCase))
-                        _byKey[rawKey] = entry;
+                        lock (_byKey) _byKey[rawKey] = entry;
                 }
                 catch (Exception ex)
                 {
@@ -214,6 +218,7 @@ namespace TextureToolbox
         {
             if (_finishing) return;
             _finishing = true;
+            _finishPending = false;
 
             _dropScratch.Clear();
             foreach (var kv in _byKey)
@@ -307,7 +312,8 @@ namespace TextureToolbox
             {
                 Entry e = kv.Value;
                 if (!e.Atlas) continue;
-                if (!string.Equals(e.Name, cleanName, StringComparison.OrdinalIgnoreCase)
+                // The slot of a live texture is unknown, so only a main-slot file matches its base name.
+                if ((e.PropId != MainTexId && e.PropId != BaseMapId || !string.Equals(e.Name, cleanName, StringComparison.OrdinalIgnoreCase))
                     && !string.Equals(e.RawName, cleanName, StringComparison.OrdinalIgnoreCase))
                     continue;
 
