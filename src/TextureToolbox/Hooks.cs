@@ -40,8 +40,7 @@ namespace TextureToolbox
         {
             if (result == null || ImageVault.Count == 0) return;
 
-            GameObject go;
-            go = result as GameObject;
+            GameObject go = result as GameObject;
             // Instantiate on a component returns the component, so its GameObject is used to reach
             // renderers.
             if (go == null && result is Component comp) go = comp.gameObject;

@@ -8,15 +8,10 @@ namespace TextureToolbox
         {
             if (!mat) return;
 
-            int matID;
-#pragma warning disable UNT0026 // c# 7.3 compat
-            matID = mat.GetInstanceID();
-#pragma warning restore UNT0026
+            int matID = mat.GetInstanceID();
             // Each material is processed once until caches are cleared by a scene load or a
             // reload.
             if (OptimizationCore.ProcessedMaterialIDs.Contains(matID)) return;
-
-            string cleanMatName = null;
 
             foreach (var kv in OptimizationCore.TextureSlots)
             {
@@ -40,9 +35,6 @@ namespace TextureToolbox
                 // Registered before matching so an atlas file can rewrite this texture in place
                 // even if no slot swap happens.
                 ImageVault.RegisterLive(orig);
-
-                if (cleanMatName == null) cleanMatName = OptimizationCore.CleanName(mat.name);
-
 
                 if (ImageVault.TryMatch(orig, slotID, out var entry))
                 {

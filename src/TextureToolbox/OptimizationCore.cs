@@ -34,12 +34,9 @@ namespace TextureToolbox
         {
             RegisterSlot("_MainTex");
             RegisterSlot("_BaseMap");
-            int emI = RegisterSlot("_EmissionMap");
-            int emT = RegisterSlot("_EmissionTex");
-            EmissionSlots.Add(emI);
-            EmissionSlots.Add(emT);
-            int normI = RegisterSlot("_BumpMap");
-            NormalSlots.Add(normI);
+            EmissionSlots.Add(RegisterSlot("_EmissionMap"));
+            EmissionSlots.Add(RegisterSlot("_EmissionTex"));
+            NormalSlots.Add(RegisterSlot("_BumpMap"));
             RegisterSlot("_DetailAlbedoMap");
             RegisterSlot("_MetallicGlossMap");
             RegisterSlot("_SpecGlossMap");
