@@ -93,18 +93,18 @@ namespace TextureToolbox
 
         [HarmonyPatch(typeof(Renderer), nameof(Renderer.material), MethodType.Setter)]
         [HarmonyPostfix]
-        public static void SetMaterial(Material value) { if ((bool)value) MaterialProcessor.Process(value); }
+        public static void SetMaterial(Material value) { if (value) MaterialProcessor.Process(value); }
 
         [HarmonyPatch(typeof(Renderer), nameof(Renderer.sharedMaterial), MethodType.Setter)]
         [HarmonyPostfix]
-        public static void SetSharedMaterial(Material value) { if ((bool)value) MaterialProcessor.Process(value); }
+        public static void SetSharedMaterial(Material value) { if (value) MaterialProcessor.Process(value); }
 
         [HarmonyPatch(typeof(Renderer), nameof(Renderer.materials), MethodType.Setter)]
         [HarmonyPostfix]
         public static void SetMaterials(Material[] value)
         {
             if (value == null) return;
-            for (int i = 0; i < value.Length; i++) if ((bool)value[i]) MaterialProcessor.Process(value[i]);
+            for (int i = 0; i < value.Length; i++) if (value[i]) MaterialProcessor.Process(value[i]);
         }
 
         [HarmonyPatch(typeof(Renderer), nameof(Renderer.sharedMaterials), MethodType.Setter)]
@@ -112,7 +112,7 @@ namespace TextureToolbox
         public static void SetSharedMaterials(Material[] value)
         {
             if (value == null) return;
-            for (int i = 0; i < value.Length; i++) if ((bool)value[i]) MaterialProcessor.Process(value[i]);
+            for (int i = 0; i < value.Length; i++) if (value[i]) MaterialProcessor.Process(value[i]);
         }
 
         // UI path: images built from sprite atlases are NOT game materials — their

@@ -103,7 +103,7 @@ namespace TextureToolbox
                 }
                 else
                 {
-                    Log.LogWarning($"Calm the fuck down, it's loading..");
+                    Log.LogWarning("Calm the fuck down, it's loading..");
                 }
             }
             // Tick runs every frame whether or not a reload was requested, so the vault keeps
