@@ -11,27 +11,27 @@ namespace TextureToolbox
 
         [HarmonyPatch(typeof(UnityEngine.Object), "Instantiate", new Type[] { typeof(UnityEngine.Object) })]
         [HarmonyPostfix]
-        public static void Instantiate1(UnityEngine.Object __result) => ProcessSpawn(__result);
+        public static void InstantiateObject(UnityEngine.Object __result) => ProcessSpawn(__result);
 
         [HarmonyPatch(typeof(UnityEngine.Object), "Instantiate",
             new Type[] { typeof(UnityEngine.Object), typeof(Transform) })]
         [HarmonyPostfix]
-        public static void Instantiate2(UnityEngine.Object __result) => ProcessSpawn(__result);
+        public static void InstantiateWithParent(UnityEngine.Object __result) => ProcessSpawn(__result);
 
         [HarmonyPatch(typeof(UnityEngine.Object), "Instantiate",
             new Type[] { typeof(UnityEngine.Object), typeof(Transform), typeof(bool) })]
         [HarmonyPostfix]
-        public static void Instantiate3(UnityEngine.Object __result) => ProcessSpawn(__result);
+        public static void InstantiateWithParentAndSpace(UnityEngine.Object __result) => ProcessSpawn(__result);
 
         [HarmonyPatch(typeof(UnityEngine.Object), "Instantiate",
             new Type[] { typeof(UnityEngine.Object), typeof(Vector3), typeof(Quaternion) })]
         [HarmonyPostfix]
-        public static void Instantiate4(UnityEngine.Object __result) => ProcessSpawn(__result);
+        public static void InstantiateAtPose(UnityEngine.Object __result) => ProcessSpawn(__result);
 
         [HarmonyPatch(typeof(UnityEngine.Object), "Instantiate",
             new Type[] { typeof(UnityEngine.Object), typeof(Vector3), typeof(Quaternion), typeof(Transform) })]
         [HarmonyPostfix]
-        public static void Instantiate5(UnityEngine.Object __result) => ProcessSpawn(__result);
+        public static void InstantiateAtPoseWithParent(UnityEngine.Object __result) => ProcessSpawn(__result);
 
         /// <summary>
         /// Skipped entirely when no custom textures are loaded.
