@@ -1,5 +1,5 @@
-// JobTests.cs — one test a job of shared/JOBS.md, through the plug-in as Game loads it, and the
-// rules those jobs rest on. Each test uses texture names of its own.
+// PluginTests.cs — one test for each thing the plug-in does, through the plug-in as Game loads it,
+// and the rules those rest on. Each test uses texture names of its own.
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -9,16 +9,16 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-public class JobTests
+public class PluginTests
 {
     private static readonly int MainTex = Shader.PropertyToID("_MainTex");
     private static readonly int EmissionMap = Shader.PropertyToID("_EmissionMap");
     private static readonly int BumpMap = Shader.PropertyToID("_BumpMap");
 
-    public JobTests() => Game.Start();
+    public PluginTests() => Game.Start();
 
     [Fact]
-    public void Job1_LoadingCreatesTheFolderBindsTheSettingsAndAppliesTheHooks()
+    public void LoadingCreatesTheFolderBindsTheSettingsAndAppliesTheHooks()
     {
         Assert.Equal(Path.Combine(Paths.ConfigPath, "CustomImages"), Plugin.ImagePath);
         Assert.Contains("drop PNGs here", File.ReadAllText(Path.Combine(Plugin.ImagePath, "README.txt")));
@@ -51,7 +51,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_LoadsEveryPngByTheFileNameRulesAndTheSettings()
+    public void LoadsEveryPngByTheFileNameRulesAndTheSettings()
     {
         File.WriteAllText(Path.Combine(Plugin.ImagePath, "Broken2.png"), "no image");
         Game.AddImages("Sub2/Deep/Crate2.png:64x32", "Lamp2_Emissive.png:16x8", "Rock2_Foo.png:8x8", "ATLAS_Sheet2.png:12x6",
@@ -72,7 +72,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_SetTextureSwapsBySlotWithFallbacksAndKeywords()
+    public void SetTextureSwapsBySlotWithFallbacksAndKeywords()
     {
         Game.AddImages("Crate3.png:32x16", "Grass3_BaseColor.png:8x8", "Lamp3_Emissive.png:6x6", "Rock3_Normal.png:10x10", "Rock3.png:12x12");
         var mat = new Material();
@@ -95,7 +95,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_RendererSettersSwapEachSlotOfMaterialsSetBeforeTheImagesLoaded()
+    public void RendererSettersSwapEachSlotOfMaterialsSetBeforeTheImagesLoaded()
     {
         Material[] mats = Enumerable.Range(0, 4).Select(i => new Material()).ToArray();
         foreach (Material m in mats)
@@ -125,7 +125,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_InstantiateProcessesTheCloneOfAGameObjectOrComponent()
+    public void InstantiateProcessesTheCloneOfAGameObjectOrComponent()
     {
         var prefab = new GameObject("Prefab5");
         var prefabMat = new Material();
@@ -146,7 +146,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_UiResourcesAndBundlesGetCustomTexturesButNeverAtlasSwaps()
+    public void UiResourcesAndBundlesGetCustomTexturesButNeverAtlasSwaps()
     {
         Game.AddImages("Icon6.png:10x10", "ATLAS-Atlas6.png:30x30");
         var ui = new GameObject("UI6").AddComponent<CanvasRenderer>();
@@ -167,7 +167,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job7_AtlasFilesRewriteTheOriginalInPlaceOncePerScene()
+    public void AtlasFilesRewriteTheOriginalInPlaceOncePerScene()
     {
         var late = Game.Tex("Late7");
         new Material().SetTexture("_MainTex", late);
@@ -186,7 +186,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job8_TheSweepRebindsSeenMaterialsWithinTheSweepInterval()
+    public void TheSweepRebindsSeenMaterialsWithinTheSweepInterval()
     {
         var mat = new Material();
         mat.SetTexture("_MainTex", Game.Tex("Sweep8"));
@@ -200,7 +200,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job9_TheReloadKeyReplacesAddsKeepsAndDropsFiles()
+    public void TheReloadKeyReplacesAddsKeepsAndDropsFiles()
     {
         Game.AddImages("Hot9A.png:8x8", "Hot9B.png:8x8", "Hot9C.png:8x8");
         Texture a = Game.Bound("Hot9A"), b = Game.Bound("Hot9B"), c = Game.Bound("Hot9C");
@@ -232,7 +232,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_SceneLoadResetsCachesAndAtlasTrackingAndASweepFollows()
+    public void SceneLoadResetsCachesAndAtlasTrackingAndASweepFollows()
     {
         Game.AddImages("ATLAS-Atlas10.png:64x8");
         var atlas = Game.Tex("Atlas10");
