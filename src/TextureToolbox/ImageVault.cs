@@ -313,7 +313,7 @@ namespace TextureToolbox
                 Entry e = kv.Value;
                 if (!e.Atlas) continue;
                 // The slot of a live texture is unknown, so only a main-slot file matches its base name.
-                if ((e.PropId != MainTexId && e.PropId != BaseMapId || !string.Equals(e.Name, cleanName, StringComparison.OrdinalIgnoreCase))
+                if (((e.PropId != MainTexId && e.PropId != BaseMapId) || !string.Equals(e.Name, cleanName, StringComparison.OrdinalIgnoreCase))
                     && !string.Equals(e.RawName, cleanName, StringComparison.OrdinalIgnoreCase))
                     continue;
 
